@@ -499,7 +499,7 @@ namespace DrabeLix
                             }
                             else if (pRxBuff.Equals("AMTDTVMA"))
                             {
-                                DeviceType = ComDevices.VMatchC9;
+                                DeviceType = ComDevices.VMatchMainDev;
                             }
                             else if (pRxBuff.Equals("AMTDTVM9"))
                             {
