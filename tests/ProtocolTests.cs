@@ -204,12 +204,13 @@ namespace Tests
                 Assert.False(p.CmdActivatePreset(40, 0));
                 Assert.True(p.CmdGetC9Presets("LP"));
 
+                // sent in turn: the line with an answer follows those without
                 p.SendAck();
                 p.SendNAck();
+                Assert.True(p.SendLine("bye"));
                 String rx;
                 Assert.True(p.SendLine("hello", out rx));
                 Assert.Equal("A", rx);
-                Assert.True(p.SendLine("bye"));
             });
             Assert.Equal(1, Logged("Tx: PR031"));
             Assert.Equal(1, Logged("Tx: A"));
