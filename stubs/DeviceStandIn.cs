@@ -123,18 +123,16 @@ namespace Stubs
 
         private String Answer(String line)
         {
-            // a lone acknowledgement gets no answer
-            if (line == "A" || line == "N")
-            {
-                return null;
-            }
-
             switch (line)
             {
+                // a lone acknowledgement gets no answer
+                case "A":
+                case "N":
+                    return null;
                 case "MTDT": return "AMTDT" + typeCode;
                 case "MTVV": return "AMTVV" + boardVersion + "/" + bootLoaderVersion;
                 case "MTV9": return "AMTV9" + c9Version;
-                case "MTEL": return "AMTEL" + eepromLayoutVersion.ToString("x2");
+                case "MTEL": return "AMTEL" + HexEncoding.Hex2String(eepromLayoutVersion);
                 case ":R":
                     if (files.ContainsKey('T'))
                     {
@@ -231,7 +229,7 @@ namespace Stubs
             StringBuilder answer = new StringBuilder("R" + cmd.Substring(0, length));
             for (Int32 i = 0; i < count; i++)
             {
-                answer.Append((held != null && i < held.Length ? held[i] : (Byte)0).ToString("x2"));
+                answer.Append(HexEncoding.Hex2String(held != null && i < held.Length ? held[i] : (Byte)0));
             }
             return answer.ToString();
         }
