@@ -279,9 +279,13 @@ namespace Stubs
             }
             else if (cmd.StartsWith("RS") && cmd.Length == 3)
             {
-                files.TryGetValue(cmd[2], out readFile);
+                // a file it does not hold is refused
+                if (!files.TryGetValue(cmd[2], out readFile))
+                {
+                    return "N";
+                }
                 readOffset = 0;
-                return "A" + (readFile == null ? 0 : readFile.Length).ToString("x6");
+                return "A" + readFile.Length.ToString("x6");
             }
             else if (cmd == "RN" && readFile != null && readOffset < readFile.Length)
             {

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using DrabeLix;
 using Xunit;
 
@@ -26,6 +28,25 @@ namespace Tests
             }
             Assert.Equal(1001, count);
             Assert.Equal("", msg);
+        }
+
+        [Fact]
+        public void StopEndsGetWaitingOrToCome()
+        {
+            MsgQueue queue = new MsgQueue();
+            bool got = true;
+            Thread reader = new Thread(() => { String m; got = queue.Get(Timeout.Infinite, out m); });
+            reader.IsBackground = true;
+            reader.Start();
+            Thread.Sleep(100);
+            queue.Stop();
+            Assert.True(reader.Join(2000));
+            Assert.False(got);
+
+            Stopwatch watch = Stopwatch.StartNew();
+            String msg;
+            Assert.False(queue.Get(3000, out msg));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using DrabeLix;
 using Stubs;
 using Xunit;
@@ -152,6 +153,11 @@ namespace Tests
                 Assert.True(p.ReadFlashFile('F', out back, null));
                 Assert.Equal(file, back);
 
+                // a file the device does not hold: refused, not asked for without end
+                Task<bool> missing = Task.Run(() => p.ReadFlashFile('Z', out back, null));
+                Assert.True(missing.Wait(10000));
+                Assert.False(missing.Result);
+
                 Assert.False(p.WriteFlashFile('G', file, n => cancel = true, ref cancel));
                 Assert.True(p.StopFlashUpdate());
             });
@@ -247,6 +253,21 @@ namespace Tests
                 String rx;
                 Assert.True(p.SendLine("hello", out rx));
                 Assert.Single(taken);
+            }));
+            // the one started last takes p's answer to an empty line, so the line stays pending
+            // when a line for p comes that is no acknowledgement
+            Run(device, Setup, p => Run(device, vcs, other =>
+            {
+                String rx = null;
+                Thread sender = new Thread(() => p.SendLine("", out rx));
+                sender.Start();
+                while (Logged("Tx: ") == 0)
+                {
+                    Thread.Sleep(10);
+                }
+                other.SendLine(quad.CommIdBase64 + Setup.CommIdBase64 + "R2501a3");
+                Assert.True(sender.Join(3000));
+                Assert.Equal("R2501a3000000", rx);
             }));
             Assert.Equal(1, Logged("Tx: 0k04MTVV"));
             Assert.Equal(1, Logged("Rx: 040kAMTVV4.02/1.7"));

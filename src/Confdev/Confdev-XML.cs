@@ -29,6 +29,7 @@ namespace Confdev
                 System.Windows.Forms.MessageBox.Show(ex.Message, "XML Save",
                             System.Windows.Forms.MessageBoxButtons.OK,
                             System.Windows.Forms.MessageBoxIcon.Exclamation);
+                output_stream = new System.IO.StreamWriter(System.IO.Stream.Null);
             }
         }
 

@@ -13,7 +13,7 @@ namespace DrabeLix
 
         Queue RecvQueue = new Queue();
         ManualResetEvent RecvEvent = new ManualResetEvent(false);
-        bool loop;
+        bool loop = true;
 
         public void Insert(String msg)
         {
@@ -34,7 +34,6 @@ namespace DrabeLix
         public bool Get(int timeout, out string msg)
         {
             msg = "";
-            loop = true;
             while (loop)
             {
                 lock (RecvQueue)
@@ -63,6 +62,7 @@ namespace DrabeLix
         public void Stop()
         {
             loop = false;
+            RecvEvent.Set();
         }
 
     }

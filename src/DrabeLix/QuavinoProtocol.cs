@@ -316,11 +316,9 @@ namespace DrabeLix
                             if (RecvTask.IsAlive)
                             {
                                 RecvTask.Join(300);
-
-                                // The port is closed only when the reader thread was still alive
-                                // at this point.
-                                ComObj.close();
                             }
+
+                            ComObj.close();
                         }
                     }
                 }
@@ -859,8 +857,8 @@ namespace DrabeLix
 
         /// <summary>
         /// Flash download. "S" plus the name is repeated until an answer carries at least 3 hex
-        /// bytes of length after its answer code. Then "N" is repeated until the decoded byte count
-        /// reaches that length. There is no limit on the number of "S" attempts.
+        /// bytes of length after its answer code, at most SendRetryCount times. Then "N" is repeated
+        /// until the decoded byte count reaches that length.
         /// </summary>
         public bool ReadFlashFile(char name, out Byte[] data, ProgressHandler handler)
         {
@@ -871,13 +869,14 @@ namespace DrabeLix
             CmdStr += name;
 
             int fileLength, RecLength;
+            int attempts = 0;
             while (RecvTelegram(out pRxBuff, 500))
             {
                 Thread.Sleep(10);
             }
             while (true)
             {
-                if (!SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.ReadFlashId, CmdStr, out pRxBuff))
+                if (attempts++ == SendRetryCount || !SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.ReadFlashId, CmdStr, out pRxBuff))
                 {
                     return false;
                 }
@@ -1329,34 +1328,36 @@ namespace DrabeLix
                     {
                         AnswReceived = true;
 
-                        if (this.PendingCmd != null && this.PendingCmd.handler == null)
+                        // SendProc may clear PendingCmd at any time, so it is read once
+                        SendObj pending = this.PendingCmd;
+                        if (pending != null && pending.handler == null)
                         {
-                            String LastCmd = new String(this.PendingCmd.data.ToCharArray());
+                            String LastCmd = new String(pending.data.ToCharArray());
                             LastCmd = RemoveHeader(LastCmd, false);
                             // A reply counts as the answer if it is an A, N or U code, or a
                             // multi-character line starting with 'A'. It also counts if its first
                             // character equals the first character of the command sent, after the
-                            // header is removed.
-                            if (IsMsgCmdAck(MsgString) || MsgString[0] == LastCmd[0])
+                            // header is removed, if that command is not empty.
+                            if (IsMsgCmdAck(MsgString) || (LastCmd.Length > 0 && MsgString[0] == LastCmd[0]))
                             {
                                 if (IsMsgCmdAck(MsgString))
                                 {
-                                    this.PendingCmd.CmdResult = MsgString[0];
+                                    pending.CmdResult = MsgString[0];
                                 }
                                 else
                                 {
-                                    this.PendingCmd.CmdResult = AckStr[0];
+                                    pending.CmdResult = AckStr[0];
                                 }
 
                                 // A non-ack result clears AnswReceived, so the N or U line is not
                                 // queued for the caller. The send loop retries instead, and queues
                                 // the code itself only after the last attempt.
-                                if (this.PendingCmd.CmdResult != AckStr[0])
+                                if (pending.CmdResult != AckStr[0])
                                 {
                                     AnswReceived = false;
                                 }
 
-                                this.PendingCmd.waitEvent.Set();
+                                pending.waitEvent.Set();
                             }
                         }
 
