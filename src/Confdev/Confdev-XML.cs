@@ -51,7 +51,7 @@ namespace Confdev
         {
             putIndentation();
             tagDepth++;
-            output_stream.WriteLine('<'.ToString() + tag + '>');
+            output_stream.WriteLine('<' + tag + '>');
         }
 
         internal void CloseTag(string tag)
@@ -203,8 +203,6 @@ namespace Confdev
             }
             if (r != null)
             {
-                r.Close();
-                r.Close();
                 r.Close();
             }
             if (reader != null)
