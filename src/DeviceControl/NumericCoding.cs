@@ -147,8 +147,8 @@ namespace DeviceControl {
 		/// </summary>
 		public static void encode_base_64_2(ushort val, out string str) {
 			str = "";
-			str += Convert.ToChar(encode_base_64((byte)(val >> 6)));
-			str += Convert.ToChar(encode_base_64((byte)val));
+			str += encode_base_64(val >> 6);
+			str += encode_base_64(val);
 		}
 
 		// Test

@@ -66,7 +66,7 @@ namespace DrabeLix {
 					if (((b = buf[offset+ie++]) == bSave)) {
               // die Zeichen werden noch gezählt werden
               ++ic;
-						if ((ic == (RLE_MAX_LENGTH-0)) || (ie >= iLen-1)) {
+						if ((ic == RLE_MAX_LENGTH) || (ie >= iLen-1)) {
 							// es wurde ein Ende gezählt und entweder die maximale Lauflänge oder das Ende des Quellstrings erreicht
 							endBuf[iz++] = (byte)ic;
 							bSave = EOF;
@@ -117,7 +117,7 @@ namespace DrabeLix {
 			b = srcBuf[srcOffset + ie++];
 			buf[dstOffset + iz++] = (byte) b;   // Werte kopieren
 			if (b == bSave) {
-				for (byte itmp = (byte) srcBuf[srcOffset+ie++]; itmp > 0; itmp--) { //Lauflänge kopieren
+				for (byte itmp = srcBuf[srcOffset+ie++]; itmp > 0; itmp--) { //Lauflänge kopieren
 					buf[dstOffset + iz++] = (byte) b;
 				}
 				bSave = EOF;
