@@ -443,7 +443,7 @@ namespace DrabeLix
 
             // Address 0 means a directly connected device, so keyboard commands are switched to
             // extern first.
-            if (this.DestCommAddr.CommIdAddr == 0)
+            if (this.DestCommAddr.CommIdAddr == CommIDAddrs.COMM_ID_ADDR_NONE)
             {
                 this.CmdSwitchKBoardExtern();
             }
@@ -484,7 +484,7 @@ namespace DrabeLix
             {
                 // With useLocalAddr, a fresh address of 0 is used, so the query is sent without an
                 // address prefix.
-                if (SendCommandAndWaitForAnswer(useLocalAddr ? (new DevCommAddr("local", 0, 0))
+                if (SendCommandAndWaitForAnswer(useLocalAddr ? (new DevCommAddr("local", CommIDAddrs.COMM_ID_ADDR_NONE, CommIDSubaddrs.COMM_ID_SUBADDR_LOCAL))
                                                             : this.DestCommAddr, CmdIds.QueryDeviceTypeId, "", out pRxBuff))
                 {
                     if (pRxBuff.Length > 1)
@@ -532,7 +532,7 @@ namespace DrabeLix
             {
                 if (pRxBuff.Length > 0)
                 {
-                    String CompareBuff = "A" + CmdToStr(CmdIds.QueryVBoardVersion);
+                    String CompareBuff = AckStr + CmdToStr(CmdIds.QueryVBoardVersion);
                     if (pRxBuff.StartsWith(CompareBuff))
                     {
                         pRxBuff = pRxBuff.Substring(CompareBuff.Length);
@@ -560,7 +560,7 @@ namespace DrabeLix
             {
                 if (pRxBuff.Length > 0)
                 {
-                    String CompareBuff = "A" + CmdToStr(CmdIds.QueryEepromLayoutVersion);
+                    String CompareBuff = AckStr + CmdToStr(CmdIds.QueryEepromLayoutVersion);
                     if (pRxBuff.StartsWith(CompareBuff))
                     {
                         pRxBuff = pRxBuff.Substring(CompareBuff.Length);
@@ -680,7 +680,7 @@ namespace DrabeLix
                 return false;
             }
 
-            if (RxStr != "A")
+            if (RxStr != AckStr)
             {
                 return false;
             }
@@ -750,7 +750,7 @@ namespace DrabeLix
                 return false;
             }
 
-            if (pRxBuff == "A")
+            if (pRxBuff == AckStr)
             {
                 return true;
             }
@@ -948,7 +948,7 @@ namespace DrabeLix
 
             this.SendRetryTimeout = 3000;
             if (this.WriteFlashFile('T', data, handler, ref cancel) && SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.ReadDeviceConfigurationId,
-                                        "", out pRxBuff) && (pRxBuff[0] == 'A'))
+                                        "", out pRxBuff) && (pRxBuff[0] == ACK))
             {
                 result = true;
             }
@@ -964,7 +964,7 @@ namespace DrabeLix
             data = null;
             
             this.SendRetryTimeout = 3000;
-            if (SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.WriteDeviceConfigurationId, "", out pRxBuff) && (pRxBuff[0] == 'A') &&
+            if (SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.WriteDeviceConfigurationId, "", out pRxBuff) && (pRxBuff[0] == ACK) &&
                 ReadFlashFile('T', out data, handler))
             {
                 result = true;
@@ -983,7 +983,7 @@ namespace DrabeLix
             // The snapshot command gets a 13000 ms retry timeout, i.e. a 26000 ms answer wait.
             // After the ack, a further second passes before the 'T' file is read back.
             this.SendRetryTimeout = 13000;
-            if (SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.WriteOSDSnapshotId, "", out pRxBuff) && (pRxBuff[0] == 'A'))
+            if (SendCommandAndWaitForAnswer(this.DestCommAddr, CmdIds.WriteOSDSnapshotId, "", out pRxBuff) && (pRxBuff[0] == ACK))
             {
                 Thread.Sleep(DefaultSendRetryTimeout);
                 if (ReadFlashFile('T', out data, handler))
@@ -1082,7 +1082,7 @@ namespace DrabeLix
             }
             else
             {
-                if (msg[0] == 'A')
+                if (msg[0] == ACK)
                 {
                     return true;
                 }
@@ -1095,8 +1095,8 @@ namespace DrabeLix
         {
             switch (ack)
             {
-                case 'A':
-                case 'N':
+                case ACK:
+                case NACK:
                 case 'U':
                     return true;
             }
@@ -1191,7 +1191,7 @@ namespace DrabeLix
             String pTxBuff = "";
 
             // add destination addr 
-            if (destAddr.CommIdAddr != 0)
+            if (destAddr.CommIdAddr != CommIDAddrs.COMM_ID_ADDR_NONE)
             {
                 pTxBuff = destAddr.CommIdBase64 + this.OwnCommAddr.CommIdBase64;
             }
