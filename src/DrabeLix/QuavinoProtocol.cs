@@ -886,8 +886,8 @@ namespace DrabeLix
                     // The length is big-endian in 3 hex bytes at character offsets 0, 2 and 4. For
                     // example, "000400" gives 1024.
                     fileLength = HexEncoding.Ascii2Hex(pRxBuff.ToCharArray(), 0) << 16;
-                    fileLength |= HexEncoding.Ascii2Hex(pRxBuff.ToCharArray(), (1 << 1)) << 8;
-                    fileLength |= HexEncoding.Ascii2Hex(pRxBuff.ToCharArray(), (2 << 1));
+                    fileLength |= HexEncoding.Ascii2Hex(pRxBuff.ToCharArray(), 2) << 8;
+                    fileLength |= HexEncoding.Ascii2Hex(pRxBuff.ToCharArray(), 4);
                     break;
                 }
 
@@ -1332,8 +1332,7 @@ namespace DrabeLix
                         SendObj pending = this.PendingCmd;
                         if (pending != null && pending.handler == null)
                         {
-                            String LastCmd = new String(pending.data.ToCharArray());
-                            LastCmd = RemoveHeader(LastCmd, false);
+                            String LastCmd = RemoveHeader(pending.data, false);
                             // A reply counts as the answer if it is an A, N or U code, or a
                             // multi-character line starting with 'A'. It also counts if its first
                             // character equals the first character of the command sent, after the
@@ -1553,7 +1552,7 @@ namespace DrabeLix
                     // queued.
                     if (retryCount >= SendRetryCount && IsCmdAck(PendingCmd.CmdResult) && (AckStr[0] != this.PendingCmd.CmdResult))
                     {
-                        QueueRecvTelegram(string.Format("{0:c}", this.PendingCmd.CmdResult));
+                        QueueRecvTelegram(this.PendingCmd.CmdResult.ToString());
                     }
                 }
                 else
